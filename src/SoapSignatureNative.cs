@@ -1,6 +1,5 @@
 using EDefterWebServis;
 using EsyaSOAPSignature;
-using EsyaSOAPSignature.Interfaces;
 using EsyaSOAPSignature.Logging;
 using EsyaSOAPSignature.SignerImp;
 using System;
@@ -10,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Web.Services.Protocols;
 using System.Windows.Forms;
-using tr.gov.tubitak.uekae.esya.api.asn.sertifika;
 
 
 /// <summary>
