@@ -68,10 +68,7 @@ public class ServiceTests
     {
         string id = NewId();
         string before = AssemblyUtil.SetAssemblyPath();
-        Pkcs11SmartCard card = Pkcs11SmartCard.GetInstance();
-        card.InitModule(Module);
-        card.Connect();
-        card.Login(Pin);
+        Pkcs11SmartCard card = SmartCardTests.Open(Module, Pin);
         SoapMessageSignerHolder.SoapMessageSigner = CustomSoapMessageSigner.GetInstance(Module, Pin);
         WsResult result = new WebServiceClient("https://edeftertest.gib.gov.tr/edefter/services/EDefterWsPort", ServerCertificate).ReceiveDocumentFile(id);
         card.LogOut();

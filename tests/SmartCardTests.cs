@@ -13,7 +13,7 @@ public class SmartCardTests
     public const string Module = "/usr/lib/softhsm/libsofthsm2.so";
     public const string Pin = "1234";
 
-    private static Pkcs11SmartCard Open(string module, string pin)
+    internal static Pkcs11SmartCard Open(string module, string pin)
     {
         Pkcs11SmartCard card = Pkcs11SmartCard.GetInstance();
         card.InitModule(module);
