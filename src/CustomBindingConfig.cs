@@ -56,7 +56,7 @@ public class CustomBindingConfig
         binding.Elements.Add(mtomEncodingBindingElement);
 
         HttpsTransportBindingElement httpsTransportBindingElement = new HttpsTransportBindingElement();
-   
+        httpsTransportBindingElement.MaxReceivedMessageSize = Int32.MaxValue;
 
         binding.Elements.Add(httpsTransportBindingElement);
 
@@ -108,13 +108,12 @@ public class CustomBindingConfig
 
         foreach (BindingCollectionElement bindingCollectionElement in bindings.BindingCollections)
         {
-            // Only the first configured binding of each binding type is compared, so a matching
-            // name in a later entry of the same type is never found.
-            if (bindingCollectionElement.ConfiguredBindings.Count > 0)
+            // Every configured binding of each binding type is compared with the name.
+            for (int i = 0; i < bindingCollectionElement.ConfiguredBindings.Count; i++)
             {
-                if (bindingCollectionElement.ConfiguredBindings[0].Name == name)
+                if (bindingCollectionElement.ConfiguredBindings[i].Name == name)
                 {
-                    IBindingConfigurationElement be = bindingCollectionElement.ConfiguredBindings[0];
+                    IBindingConfigurationElement be = bindingCollectionElement.ConfiguredBindings[i];
                     Binding binding = (Binding)Activator.CreateInstance(bindingCollectionElement.BindingType);
                     binding.Name = be.Name;
                     be.ApplyConfiguration(binding);

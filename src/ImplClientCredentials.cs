@@ -33,10 +33,13 @@ public class ImplClientCredentials : ClientCredentials
     }
 
     /// <summary>
-    /// Copy constructor used by CloneCore; it copies only the base state, so the clone's
-    /// SignCertificate stays null and its inspector gets a null certificate.
+    /// Copy constructor used by CloneCore; the clone keeps the signing and server certificates.
     /// </summary>
-    protected ImplClientCredentials(ImplClientCredentials other) : base(other) { }
+    protected ImplClientCredentials(ImplClientCredentials other) : base(other)
+    {
+        this.SignCertificate = other.SignCertificate;
+        this.ServerCertificate = other.ServerCertificate;
+    }
 
     public override void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
     {

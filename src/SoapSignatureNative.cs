@@ -12,8 +12,8 @@ using System.Windows.Forms;
 
 
 /// <summary>
-/// Entry points for native callers; each returns the service result code, or -101 on a smart card
-/// error, and fills message.
+/// Entry points for native callers; each returns the service result code, -101 on a smart card
+/// error or -1 on any other error, and fills message.
 /// </summary>
 public class SoapSignatureNative
 {
@@ -28,6 +28,7 @@ public class SoapSignatureNative
     public static int SendDocumentFile(int isTest, string modulePath, string cardPin, string serverCertificatePath, string filePath, [MarshalAs(UnmanagedType.LPStr)] ref StringBuilder message)
     {
         int code = 0;
+        string applicationPath = null;
 
         try
         {
@@ -37,7 +38,7 @@ public class SoapSignatureNative
 
             // Changes the working directory for license and config lookup; the returned path is
             // restored after the call.
-            string applicationPath = AssemblyUtil.SetAssemblyPath();
+            applicationPath = AssemblyUtil.SetAssemblyPath();
 
             LicenseConfiguration.SetLicense();
 
@@ -63,8 +64,8 @@ public class SoapSignatureNative
 
             Logger.Log("SoapSignatureNative/SendDocumentFile/ : resultCode (" + code.ToString() + ")  resultMessage == " + response.Message);
 
-            // Logout and unload run only on success; if an exception is thrown, the card session
-            // and working directory are left as they are.
+            // Logout and unload run here on success; after an exception the finally block releases
+            // the card and restores the working directory.
             pkcs11SmartCard.LogOut();
             pkcs11SmartCard.UnLoadModule();
 
@@ -91,6 +92,20 @@ public class SoapSignatureNative
             Logger.Log("SoapSignatureNative/SendDocumentFile/ :" + se.Message);
             ShowMessage(MESSAGE_SMARTCARD_ERROR, se.Message);
         }
+        catch (Exception ex)
+        {
+            code = -1;
+            Logger.Log("SoapSignatureNative/SendDocumentFile/ :" + ex.Message);
+            ShowMessage(MESSAGE_GIB_EDEFTER_HATA, ex.Message);
+        }
+        finally
+        {
+            // Releasing the module closes the session, which logs the card out.
+            if (pkcs11SmartCard != null)
+                pkcs11SmartCard.UnLoadModule();
+            if (applicationPath != null)
+                System.IO.Directory.SetCurrentDirectory(applicationPath);
+        }
 
         return code;
     }
@@ -98,13 +113,14 @@ public class SoapSignatureNative
     public static int GetBatchStatus(int isTest, string modulePath, string cardPin, string serverCertificatePath, string paketId, [MarshalAs(UnmanagedType.LPStr)] ref StringBuilder message)
     {
         int code = 0;
+        string applicationPath = null;
 
         try
         {
             LogBootstrap();
             
 
-            string applicationPath = AssemblyUtil.SetAssemblyPath();
+            applicationPath = AssemblyUtil.SetAssemblyPath();
 
             LicenseConfiguration.SetLicense();
 
@@ -144,6 +160,20 @@ public class SoapSignatureNative
             Logger.Log("SoapSignatureNative/GetBatchStatus/ :" + se.Message);
             ShowMessage(MESSAGE_SMARTCARD_ERROR, se.Message);
         }
+        catch (Exception ex)
+        {
+            code = -1;
+            Logger.Log("SoapSignatureNative/GetBatchStatus/ :" + ex.Message);
+            ShowMessage(MESSAGE_GIB_EDEFTER_HATA, ex.Message);
+        }
+        finally
+        {
+            // Releasing the module closes the session, which logs the card out.
+            if (pkcs11SmartCard != null)
+                pkcs11SmartCard.UnLoadModule();
+            if (applicationPath != null)
+                System.IO.Directory.SetCurrentDirectory(applicationPath);
+        }
 
         return code;
     }
@@ -157,12 +187,13 @@ public class SoapSignatureNative
     public static int GetBatchStatus2(int isTest, string modulePath, string cardPin, string serverCertificatePath, string paketId, [MarshalAs(UnmanagedType.LPStr)] ref StringBuilder message)
     {
         int code = 0;
+        string applicationPath = null;
 
         try
         {
             LogBootstrap();
 
-            string applicationPath = AssemblyUtil.SetAssemblyPath();
+            applicationPath = AssemblyUtil.SetAssemblyPath();
 
             LicenseConfiguration.SetLicense();
 
@@ -207,6 +238,20 @@ public class SoapSignatureNative
             Logger.Log("SmartCardSignatureNative/GetBatchStatus/ :" + se.Message);
             ShowMessage(MESSAGE_SMARTCARD_ERROR, se.Message);
         }
+        catch (Exception ex)
+        {
+            code = -1;
+            Logger.Log("SoapSignatureNative/GetBatchStatus2/ :" + ex.Message);
+            ShowMessage(MESSAGE_GIB_EDEFTER_HATA, ex.Message);
+        }
+        finally
+        {
+            // Releasing the module closes the session, which logs the card out.
+            if (pkcs11SmartCard != null)
+                pkcs11SmartCard.UnLoadModule();
+            if (applicationPath != null)
+                System.IO.Directory.SetCurrentDirectory(applicationPath);
+        }
 
         return code;
     }
@@ -214,12 +259,13 @@ public class SoapSignatureNative
     public static int ReceiveDocumentFile(int isTest, string modulePath, string cardPin, string serverCertificatePath, string paketId, string dir, [MarshalAs(UnmanagedType.LPStr)] ref StringBuilder message)
     {
         int code = 0;
+        string applicationPath = null;
 
         try
         {
             LogBootstrap();
 
-            string applicationPath = AssemblyUtil.SetAssemblyPath();
+            applicationPath = AssemblyUtil.SetAssemblyPath();
 
             LicenseConfiguration.SetLicense();
 
@@ -277,6 +323,20 @@ public class SoapSignatureNative
             code = -101;
             Logger.Log("SoapSignatureNative/ReceiveDocumentFile/ :" + se.Message);
             ShowMessage(MESSAGE_SMARTCARD_ERROR, se.Message);
+        }
+        catch (Exception ex)
+        {
+            code = -1;
+            Logger.Log("SoapSignatureNative/ReceiveDocumentFile/ :" + ex.Message);
+            ShowMessage(MESSAGE_GIB_EDEFTER_HATA, ex.Message);
+        }
+        finally
+        {
+            // Releasing the module closes the session, which logs the card out.
+            if (pkcs11SmartCard != null)
+                pkcs11SmartCard.UnLoadModule();
+            if (applicationPath != null)
+                System.IO.Directory.SetCurrentDirectory(applicationPath);
         }
 
         return code;
