@@ -12,14 +12,14 @@ namespace EsyaSOAPSignature.Logging
     {
         public const string LINE = "------------------------------------------------------------------------------------------------------------";
 
-        static string __log_file_path;
+        static string logFilePath;
 
         public static bool Enabled { get; set; }
         public static string FilePath
         {
-            get { return __log_file_path; }
+            get { return logFilePath; }
             // Empty values are ignored and keep the previous path; a null value throws.
-            set { if (value.Length > 0) __log_file_path = value; }
+            set { if (value.Length > 0) logFilePath = value; }
         }
 
         public static void Clear()
