@@ -120,7 +120,7 @@ public class ImplClientMessageInspector : IClientMessageInspector
     /// </summary>
     private void ChangeMessage(XmlDocument doc)
     {
-        XmlDocument xdoc = this.SignRequestSoapMessage(doc);
+        this.SignRequestSoapMessage(doc);
     }
 
 
