@@ -22,10 +22,10 @@ public class CustomBindingConfig
 
         
 
-        HttpsTransportBindingElement httpBindingElement = new HttpsTransportBindingElement();
+        HttpsTransportBindingElement httpsTransportBindingElement = new HttpsTransportBindingElement();
      
 
-        binding.Elements.Add(httpBindingElement);
+        binding.Elements.Add(httpsTransportBindingElement);
 
         return binding;
 
