@@ -52,6 +52,9 @@ public class ServiceTests
         int code = entryPoint();
         done = true;
         closer.Join();
+        // A box leaves its WinForms context on this thread; Mono's WCF would post later replies to it,
+        // where nothing runs them, and wait until the timeout.
+        SynchronizationContext.SetSynchronizationContext(null);
         box = title;
         return code;
     }
